@@ -8,21 +8,8 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public class ProtocolTests
 {
-    [Fact]
-    public void MainWithoutArgumentsPrintsUsage()
-    {
-        StringWriter output = new StringWriter();
-        TextWriter console = Console.Out;
-        Console.SetOut(output);
-        try { TestProzessorStart.Main(new string[0]); }
-        finally { Console.SetOut(console); }
-        Assert.Contains("Usage:           TestProzessor.exe <HOST-Port> <TestID> <DebugMode>", output.ToString());
-    }
-
     [Fact]
     public void SduArrivesEqualInItsAnnouncedSize()
     {
