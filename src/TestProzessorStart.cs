@@ -43,9 +43,9 @@ namespace CatChecker.TestProzessor
             try
             {
                 // The log file is named after the test id in args[1], so the logger must exist
-                // before anything else can log; a non-numeric id throws here, before the logger is
-                // assigned, so the catch below would then fail on a null logger.
-                initializeLogger(int.Parse(list[1].ToString()));
+                // before anything else can log; a non-numeric id throws only once the logger is
+                // assigned, so the catch below logs it.
+                initializeLogger(list[1].ToString());
                 // Only a third argument turns on logging, and it also switches on debug output and
                 // console printing; with two arguments the logger keeps its defaults.
                 if (args.Count() == 3)
@@ -82,9 +82,9 @@ namespace CatChecker.TestProzessor
                     {
                         logger.message("#TestProzessor# having constraintID... fetching testResult from server from testID " + testConfig.constraintID);
                         constraintTestResult = _tpC.requestTestResult(testConfig.constraintID);
-                        // requestTestResult returns null when the server answers with empty data,
-                        // which would make this log line throw.
-                        logger.message("#TestProzessor# recieved constraint testresult from test " + constraintTestResult.testID);
+                        // requestTestResult returns null when the server answers with empty data;
+                        // the test then runs without a constraint result.
+                        logger.message("#TestProzessor# recieved constraint testresult from test " + constraintTestResult?.testID);
                     }
                 }
 
@@ -150,16 +150,16 @@ namespace CatChecker.TestProzessor
             }
         }
 
-        private static void initializeLogger(int testId)
+        private static void initializeLogger(string testId)
         {
             DirectoryInfo di = new DirectoryInfo(LoggerGlobals.LogPath + "TestProzessorLogs");
             if (!di.Exists)
                 di.Create();
             Console.WriteLine("yyyy_MM_dd"); 
             string filePrefix = "CatChecker__TestProzessor_Test_" + testId + "_";
-            // Rotation matches the prefix plus "TestProzessor_Test_", with 30 passed as the last
-            // argument.
-            CatChecker.Library.Log.LoggerImpl.doLogRotation(di, filePrefix + "TestProzessor_Test_", ".log", "yyyy_MM_dd",
+            // Rotation matches the files written below (prefix, date, ".log"), with 30 passed as
+            // the last argument.
+            CatChecker.Library.Log.LoggerImpl.doLogRotation(di, filePrefix, ".log", "yyyy_MM_dd",
                             30);                                                     
             // One file per test id and day, for example test 5 on a given day writes
             // CatChecker__TestProzessor_Test_5_2024_01_31.log style names.

@@ -1,6 +1,7 @@
 using CatChecker.Library;
 using CatChecker.Library.Log;
 using CatChecker.MainApplication;
+using CatChecker.TestLibrary;
 using CatChecker.TestProzessor;
 using System;
 using System.IO;
@@ -45,16 +46,43 @@ public class MainTests
         Assert.Contains("Usage:           TestProzessor.exe <HOST-Port> <TestID> <DebugMode>", console(() => TestProzessorStart.Main(new string[0])));
     }
 
-    [Fact]
-    public void MainRunsTheTestAndSendsItsResult()
+    private static string logFile(string testId, int daysBack)
     {
-        string log = logs + "CatChecker__TestProzessor_Test_1_" + DateTime.Now.ToString("yyyy_MM_dd") + ".log";
         Directory.CreateDirectory(logs);
-        File.Delete(log);
+        return logs + "CatChecker__TestProzessor_Test_" + testId + "_" + DateTime.Now.AddDays(-daysBack).ToString("yyyy_MM_dd") + ".log";
+    }
+
+    [Fact]
+    public void MainRunsTheTestSendsItsResultAndRotatesOldLogs()
+    {
+        File.Delete(logFile("1", 0));
+        File.WriteAllText(logFile("1", 40), "");
+        File.WriteAllText(logFile("1", 1), "");
         standIn.results.Clear();
         main(port, "1", "true");
         Assert.Equal(TestState.passed, standIn.results[1].state);
-        Assert.True(File.Exists(log));
+        Assert.True(File.Exists(logFile("1", 0)));
+        Assert.False(File.Exists(logFile("1", 40)));
+        Assert.True(File.Exists(logFile("1", 1)));
+    }
+
+    [Fact]
+    public void ConstraintTestGetsTheStoredResultOrRunsWithoutOne()
+    {
+        standIn.results.Clear();
+        main(port, "2");
+        Assert.Equal(TestState.passed, standIn.results[2].state);
+        standIn.results[1] = new TestResult { testID = 1, state = TestState.failed };
+        main(port, "2");
+        Assert.Equal("constraint test 1 did not pass", standIn.results[2].message);
+    }
+
+    [Fact]
+    public void NonNumericTestIdIsLogged()
+    {
+        File.Delete(logFile("abc", 0));
+        main("1", "abc");
+        Assert.True(File.Exists(logFile("abc", 0)));
     }
 
     [Fact]
