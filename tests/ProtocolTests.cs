@@ -2,7 +2,6 @@ using CatChecker.Library;
 using CatChecker.TestLibrary;
 using CatChecker.TestProzessor;
 using System;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
