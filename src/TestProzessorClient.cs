@@ -34,6 +34,7 @@ namespace CatChecker.TestProzessor
         public void shutdown()
         {
             sendByeToServer();
+            _tcpClient.Close();
         }
 
         // requested the setup from server on which tests must run
@@ -169,11 +170,11 @@ namespace CatChecker.TestProzessor
 
             // recieve size of data for this transmission
             TestTierServerProtocolServiceDataUnit sdu_response = s.getData(_tcpClient, -1);
-            // Any reply other than the size acknowledgement makes this method return null, so
-            // callers that read protocolCommand will then throw.
+            // Any reply other than the size acknowledgement aborts the exchange, with the reply's
+            // command and data (an error reply's data is the server's message).
             if (sdu_response.protocolCommand != TestTierServerProtocol.protocolCommands.ack_notify_dataSize)
             {
-                return null;
+                throw new Exception("size not ack'ed - recieved: " + sdu_response.protocolCommand + ", " + Convert.ToString(sdu_response.data));
             }
             // The echoed size must equal the announced one, for example announced 512 and echoed
             // 512; any mismatch aborts the exchange.
