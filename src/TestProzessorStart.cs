@@ -5,7 +5,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 
 namespace CatChecker.TestProzessor
 {
@@ -18,7 +17,6 @@ namespace CatChecker.TestProzessor
     {
         private static TestProzessorClient _tpC = null;
         private static ILogger logger = null;
-        private static bool _bLoggingActive = false;
 
         public static void Main(string[] args)
         {
@@ -102,7 +100,7 @@ namespace CatChecker.TestProzessor
                 // next line and is only logged.
                 Type t = assembly.GetType(fqn);
                 logger.message("#TestProzessor# create instance... from " + t.FullName);
-                ITest it = (ITest)(Activator.CreateInstance(t));
+                ITest it = (ITest)Activator.CreateInstance(t);
                 logger.message("#TestProzessor# run test...");
                 // The handler is attached before run() so a test that reports synchronously still
                 // reaches the server.
@@ -137,7 +135,6 @@ namespace CatChecker.TestProzessor
             {
                 logger.message("#TestProzessor# Test finished... sending result to server...");
                 logger.message("#TestProzessor# TestResult.message: " + testResult.message + "; TestResult.state: " + CatChecker.Library.StateViewer.getStateString(testResult.state));
-                ITest t = (ITest)obj;
                 _tpC.sendTestResult(testResult);
 
                 _tpC.shutdown();
