@@ -156,13 +156,12 @@ namespace CatChecker.TestProzessor
             string filePrefix = "CatChecker__TestProzessor_Test_" + testId + "_";
             // Rotation matches the files written below (prefix, date, ".log"), with 30 passed as
             // the last argument.
-            CatChecker.Library.Log.LoggerImpl.doLogRotation(di, filePrefix, ".log", "yyyy_MM_dd",
-                            30);                                                     
+            LoggerImpl.doLogRotation(di, filePrefix, ".log", "yyyy_MM_dd", 30);
             // One file per test id and day, for example test 5 on a given day writes
             // CatChecker__TestProzessor_Test_5_2024_01_31.log style names.
             string filename = di.FullName + @"\" + filePrefix + DateTime.Now.ToString("yyyy_MM_dd") + ".log";
-            CatChecker.Library.Log.LoggerFactory.InitializeLoggerInstance(filename, "CAT-Checker", 0, "TestProzessor");
-            logger = CatChecker.Library.Log.LoggerFactory.getInstance(typeof(TestProzessorStart));
+            LoggerFactory.InitializeLoggerInstance(filename, "CAT-Checker", 0, "TestProzessor");
+            logger = LoggerFactory.getInstance(typeof(TestProzessorStart));
         }
     }
 }
