@@ -123,12 +123,12 @@ namespace CatChecker.TestProzessor
         public void sendTestResult(TestResult result)
         {
             _logger.message("#TestProzessorClient# sending test result...");
-            TestTierServerProtocolServiceDataUnit sdu_request_testRes = new TestTierServerProtocolServiceDataUnit();
-            sdu_request_testRes.protocolCommand = TestTierServerProtocol.protocolCommands.response_result;
-            sdu_request_testRes.data = result;
+            TestTierServerProtocolServiceDataUnit sdu_sendResult = new TestTierServerProtocolServiceDataUnit();
+            sdu_sendResult.protocolCommand = TestTierServerProtocol.protocolCommands.response_result;
+            sdu_sendResult.data = result;
 
             // send to server
-            TestTierServerProtocolServiceDataUnit sdu = transmitToServerAndGetResponse(sdu_request_testRes);
+            TestTierServerProtocolServiceDataUnit sdu = transmitToServerAndGetResponse(sdu_sendResult);
             // A missing acknowledgement is not treated as a failure; only the log line is skipped.
             if (sdu.protocolCommand == TestTierServerProtocol.protocolCommands.ack_response_result)
             {
